@@ -1,5 +1,4 @@
 using System;
-using IE11Retire.Core;
 using Microsoft.Win32;
 using Xunit;
 

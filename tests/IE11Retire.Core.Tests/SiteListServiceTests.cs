@@ -6,7 +6,6 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using IE11Retire.Core;
 using Xunit;
 
 namespace IE11Retire.Core.Tests
@@ -112,7 +111,7 @@ namespace IE11Retire.Core.Tests
             listener.Start();
             try
             {
-                var server = Task.Run(() =>
+                Task.Run(() =>
                 {
                     var context = listener.GetContext();
                     var bytes = Encoding.UTF8.GetBytes(body);
@@ -120,9 +119,7 @@ namespace IE11Retire.Core.Tests
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                 });
-                var result = call();
-                server.Wait();
-                return result;
+                return call();
             }
             finally
             {
