@@ -26,7 +26,7 @@ namespace IE11Retire.Core
             // the property null rather than zero.
             if (hkcuLevel != null)
             {
-                if (int.TryParse(hkcuLevel != null ? hkcuLevel.ToString() : null, out var hkcuLevelInt))
+                if (int.TryParse(hkcuLevel.ToString(), out var hkcuLevelInt))
                 {
                     this.InternetExplorerIntegrationLevelHkcu = hkcuLevelInt;
                 }
@@ -48,7 +48,7 @@ namespace IE11Retire.Core
 
             if (hkcuSend != null)
             {
-                if (int.TryParse(hkcuSend != null ? hkcuSend.ToString() : null, out var hkcuSendInt))
+                if (int.TryParse(hkcuSend.ToString(), out var hkcuSendInt))
                 {
                     this.SendIntranetToInternetExplorerHkcu = hkcuSendInt;
                 }
