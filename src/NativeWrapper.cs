@@ -56,7 +56,7 @@ namespace IE11Retire.Core
                     // Only the first WMI instance is used. If the query yields none, the registry
                     // is read instead, and any WMI failure, including a null Caption, lands in the
                     // catch below.
-                    foreach (ManagementObject os in searcher.Get().Cast<ManagementObject>())
+                    foreach (ManagementObject os in searcher.Get())
                     {
                         return os.Properties["Caption"].Value.ToString();
                     }
