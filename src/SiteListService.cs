@@ -96,8 +96,8 @@ namespace IE11Retire.Core
                 // host and domain can be dropped by either.
                 if (cDomainDuplicate.Any())
                 {
-                    var hostNamePairs = string.Join(", ", cDomainDuplicate.Select(e => $"({e.Item1}, {e.Item2})"));
-                    log($"Cookie 共有対象のドメイン名と Cookie 名の組み合わせが重複しています。重複: {hostNamePairs}");
+                    var domainNamePairs = string.Join(", ", cDomainDuplicate.Select(e => $"({e.Item1}, {e.Item2})"));
+                    log($"Cookie 共有対象のドメイン名と Cookie 名の組み合わせが重複しています。重複: {domainNamePairs}");
                     cDoc.Root.Elements("shared-cookie").Where(e =>
                         cDomainDuplicate.Contains((e.Attribute("domain")?.Value, e.Attribute("name")?.Value)))
                         .Remove();
