@@ -129,13 +129,13 @@ namespace IE11Retire.Core
         /// <returns></returns>
         public bool IsIEModeConfigured()
         {
-            var c = this.GetIEModeConfig();
+            var config = this.GetIEModeConfig();
 
             // Any one of the three values in either hive counts as configured;
             // SendIntranetToInternetExplorer is read but not considered here.
-            return c.InternetExplorerIntegrationLevel.HasValue ||
-                   c.InternetExplorerIntegrationSiteList != null ||
-                   c.InternetExplorerIntegrationCloudSiteList != null;
+            return config.InternetExplorerIntegrationLevel.HasValue ||
+                   config.InternetExplorerIntegrationSiteList != null ||
+                   config.InternetExplorerIntegrationCloudSiteList != null;
         }
 
         /// <summary>
