@@ -7,7 +7,7 @@ using System.Configuration;
 
 namespace IE11Retire.Core
 {
-    public static class  Constants
+    public static class Constants
     {
         /// <summary>
         /// 共通マージドリスト

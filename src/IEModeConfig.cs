@@ -5,7 +5,6 @@
  * per hive. Each public property then resolves its pair, and the machine-wide value wins whenever
  * it exists. ToString shows all eight raw values so both hives can be compared side by side.
  */
-using Microsoft.Win32;
 
 namespace IE11Retire.Core
 {

@@ -5,7 +5,6 @@
  */
 using System;
 using System.Net.Http;
-using Microsoft.Win32;
 
 namespace IE11Retire.Core
 {
